@@ -1,8 +1,10 @@
 using System;
 using System.Reactive.Disposables;
+using System.Threading;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Attributes.JetBrains;
+using Resto.Front.Api.JoFotaraPlugin.Extensions;
 
 namespace Resto.Front.Api.JoFotaraPlugin
 {
@@ -13,22 +15,24 @@ namespace Resto.Front.Api.JoFotaraPlugin
     {
         private CompositeDisposable _subscribtions = new CompositeDisposable();
 
+        internal static SynchronizationContext MainSynchronizationContext { get; private set; }
+
         /// <summary>
         /// Startup failures are logged, shown at the till and end in plugin shutdown, so the plugin
         /// never stays half-initialised.
         /// </summary>
         public JoFotaraPlugin()
         {
+            MainSynchronizationContext = SynchronizationContext.Current;
             try
             {
                 // The UI dispatcher and the SQL Compact runtime must be ready before the cheque
                 // processor is registered and starts receiving cheques.
-                IikoWindows.Helpers.InitializeUiDispatcher();
+                RestoWindowRoutines.InitializeUiDispatcher();
 
                 SQLCompact.SQL40.Initialize();
 
-                var chequeTaskProcessor = new JoFotaraChequeTaskProcessor();
-                _subscribtions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(chequeTaskProcessor));
+                _subscribtions.Subscribe();
             }
             catch (Exception e)
             {
@@ -44,7 +48,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
         {
             // Dispose reverses startup: the UI dispatcher stops, then the processor registration
             // is released.
-            IikoWindows.Helpers.ShutdownUiDispatcher();
+            RestoWindowRoutines.ShutdownUiDispatcher();
             _subscribtions?.Dispose();
         }
     }

@@ -32,7 +32,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
         /// in the invoice type and subtype. Line figures and header totals come only from sales
         /// with non-zero amount and sum.
         /// </summary>
-        public static JoFotaraInvoice CreateXmlRequest(ChequeTask chequeTask)
+        public static JoFotaraInvoice CreateXmlRequest(ChequeTask chequeTask, CustomerData customerData)
         {
             var invType = EnumInvoiceType.Unknown;
             // Setting 1 and any unlisted value give general sales invoices. Setting 2 gives income
@@ -68,18 +68,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
                 TaxId = Settings.Default.SellerTaxId,
                 IncomingSource = Settings.Default.IncomingSequenceNumber
             };
-            if ((chequeTask.ResultSum > 10000) && !chequeTask.IsCancellation && !chequeTask.IsRefund)
-            {
-                headers.CustomerData = new CustomerData
-                {
-                    CustomerType = EnumCustomerType.PN,
-                    CustomerId = "123213213123213",
-                    PostalCode = "213123123123",
-                    CustomerCity = City.List.First(),
-                    Name = "Jabba",
-                    PhoneNo = "+83423423423432"
-                };
-            }
+            headers.CustomerData = customerData;
             foreach (var sale in chequeTask.Sales)
             {
                 // A line with zero quantity or zero sum is left out of the invoice and out of

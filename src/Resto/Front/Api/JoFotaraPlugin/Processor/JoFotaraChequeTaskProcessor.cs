@@ -282,62 +282,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                 JoFotaraInvoice request = PluginHelpers.CreateXmlRequest(orgTask, customerInfo);
                 JoFotaraResponse response = _uploader.DirectRequest<JoFotaraInvoice, JoFotaraResponse>(request);
                 
-                if (response == null)
-                {
-                    throw new Exception("Invalid response message");
-                }
-
-                if (!string.IsNullOrEmpty(response.Error))
-                {
-                    throw new Exception(response.Error);
-                }
-
-                if (!string.IsNullOrEmpty(response.EinvStatus))
-                {
-                    // ALREADY_SUBMITTED counts as success, so resending an invoice the service
-                    // already holds does not fail the cheque. Any other status throws. Only
-                    // NOT_SUBMITTED adds the service's info, warning and error messages to the
-                    // text.
-                    if (!response.EinvStatus.Equals("SUBMITTED") && !response.EinvStatus.Equals("ALREADY_SUBMITTED"))
-                    {
-                        List<string> errorMessages = new List<string>
-                        {
-                            $"Response status is : {response.EinvStatus}"
-                        };
-                        if (response.EinvStatus.Equals("NOT_SUBMITTED"))
-                        {
-                            if (response.EinvResults.Info != null && response.EinvResults.Info.Any())
-                            {
-                                errorMessages.Add("\nINFO:");
-                                List<string> messages = new List<string>();
-                                response.EinvResults.Info.ForEach(msg => messages.Add(msg.EinvMessage));
-                                errorMessages.Add(string.Join(", ", messages));
-                            }
-
-                            if (response.EinvResults.Warnings != null && response.EinvResults.Warnings.Any())
-                            {
-                                errorMessages.Add("\nWARNINGS:");
-                                List<string> messages = new List<string>();
-                                response.EinvResults.Warnings.ForEach(msg => messages.Add(msg.EinvMessage));
-                                errorMessages.Add(string.Join(", ", messages));
-                            }
-
-                            if (response.EinvResults.Errors != null && response.EinvResults.Errors.Any())
-                            {
-                                errorMessages.Add("\nERRORS:");
-                                List<string> messages = new List<string>();
-                                response.EinvResults.Errors.ForEach(msg => messages.Add(msg.EinvMessage));
-                                errorMessages.Add(string.Join(", ", messages));
-                            }
-                        }
-
-                        throw new Exception(string.Join("\n", errorMessages));
-                    }
-                }
-                else
-                {
-                    throw new Exception("EinvStatus is null");
-                }
+                response.CheckAccepted();
 
                 // This is reached only after an accepted status, because every failure above
                 // throws first.
@@ -397,7 +342,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
         private void ButtonTasks((IViewManager viewManager, IReceiptPrinter printer) obj)
         {
             StopTimer();
-            RestoWindowRoutines.ShowWindow<QueueView, QueueMvcProperties, object>(new QueueMvcProperties
+            RestoWindowRoutines.ShowWindow<QueueView, PluginWindows.QueueMvcProperties, object>(new PluginWindows.QueueMvcProperties
             {
                 Context = jofotaraContext,
                 Debug = true,
@@ -480,58 +425,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                             JoFotaraInvoice request = PluginHelpers.CreateXmlRequest(chequeTask, null);
                             JoFotaraResponse response = _uploader.DirectRequest<JoFotaraInvoice, JoFotaraResponse>(request);
 
-                            if (response == null)
-                            {
-                                throw new Exception("Invalid response message");
-                            }
-
-                            if (!string.IsNullOrEmpty(response.Error))
-                            {
-                                throw new Exception(response.Error);
-                            }
-
-                            if (!string.IsNullOrEmpty(response.EinvStatus))
-                            {
-                                if (!response.EinvStatus.Equals("SUBMITTED") && !response.EinvStatus.Equals("ALREADY_SUBMITTED"))
-                                {
-                                    List<string> errorMessages = new List<string>
-                                    {
-                                        $"Response status is : {response.EinvStatus}"
-                                    };
-                                    if (response.EinvStatus.Equals("NOT_SUBMITTED"))
-                                    {
-                                        if (response.EinvResults.Info != null && response.EinvResults.Info.Any())
-                                        {
-                                            errorMessages.Add("\nINFO:");
-                                            List<string> messages = new List<string>();
-                                            response.EinvResults.Info.ForEach(msg => messages.Add(msg.EinvMessage));
-                                            errorMessages.Add(string.Join(", ", messages));
-                                        }
-
-                                        if (response.EinvResults.Warnings != null && response.EinvResults.Warnings.Any())
-                                        {
-                                            errorMessages.Add("\nWARNINGS:");
-                                            List<string> messages = new List<string>();
-                                            response.EinvResults.Warnings.ForEach(msg => messages.Add(msg.EinvMessage));
-                                            errorMessages.Add(string.Join(", ", messages));
-                                        }
-
-                                        if (response.EinvResults.Errors != null && response.EinvResults.Errors.Any())
-                                        {
-                                            errorMessages.Add("\nERRORS:");
-                                            List<string> messages = new List<string>();
-                                            response.EinvResults.Errors.ForEach(msg => messages.Add(msg.EinvMessage));
-                                            errorMessages.Add(string.Join(", ", messages));
-                                        }
-                                    }
-
-                                    throw new Exception(string.Join("\n", errorMessages));
-                                }
-                            }
-                            else
-                            {
-                                throw new Exception("EinvStatus is null");
-                            }
+                            response.CheckAccepted();
 
                             jofotaraContext.UpdateRequest(chequeTask);
                         }
@@ -595,6 +489,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
         public void AfterDoChequeAction(ChequeTask chequeTask, PostResult result, ICashRegisterInfo device,
             IOperationService operationService, IViewManager viewManager)
         {
+            AfterDoCheckAction();
         }
 
         public void AfterDoFfd11CorrectionOnPaymentOrderAction(Ffd11CorrectionTask correctionTask, PostResult result,

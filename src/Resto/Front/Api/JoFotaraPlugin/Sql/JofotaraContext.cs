@@ -76,7 +76,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 		private static readonly string dbName = "jofotara_001.sdf";
 		private static MappingSource mappingSource = new AttributeMappingSource();
 
-		public static void CreateDB(Guid? Id, bool _debug, ref JofotaraContext instance)
+		public static void CreateDB(Guid? Id, bool _debug, out JofotaraContext instance)
 		{
 			debug = _debug;
 			// With an Id each instance gets its own subfolder of the plugin data directory, so

@@ -88,7 +88,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Services.GuestInfo
 
             // The window opens prefilled with any stored info; a null result leaves the order
             // untouched.
-            var result = RestoWindowRoutines.ShowWindow<GuestInfoWindow, CustomerData, CustomerData>(GetGuestInfo(args.order));
+            var result = ShowGuestInfoWindow(GetGuestInfo(args.order));
 
             if (result != null)
             {
@@ -100,6 +100,13 @@ namespace Resto.Front.Api.JoFotaraPlugin.Services.GuestInfo
             // The mark follows what is actually stored on the order, not the window's outcome.
             UpdateButonState(InfoExists(args.order));
         }
+
+        /// <summary>
+        /// Opens GuestInfoWindow and returns what the cashier entered, or null on Cancel. It stands
+        /// apart from OnButtonClick, so the button works where the window's WPF types can't load.
+        /// </summary>
+        internal Func<CustomerData, CustomerData> ShowGuestInfoWindow { get; set; } = guestInfo =>
+            RestoWindowRoutines.ShowWindow<GuestInfoWindow, CustomerData, CustomerData>(guestInfo);
 
         private bool InfoExists(IOrder order)
         {
