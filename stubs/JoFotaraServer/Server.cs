@@ -29,6 +29,9 @@ namespace JoFotaraServer
         /// <summary>The answer given to each accepted invoice, by its UUID.</summary>
         private readonly Dictionary<string, JObject> _accepted = new Dictionary<string, JObject>();
 
+        /// <summary>Every invoice that reached the checks, in order.</summary>
+        public List<XElement> Received { get; } = new List<XElement>();
+
         public Server(int port, string clientId, string secretKey)
         {
             _clientId = clientId;
@@ -99,6 +102,7 @@ namespace JoFotaraServer
             string uuid = invoice.Element(Cbc + "UUID")?.Value;
             lock (_accepted)
             {
+                Received.Add(invoice);
                 if (uuid != null && _accepted.TryGetValue(uuid, out var accepted))
                     return Print(uuid, new JObject(accepted) { ["EINV_STATUS"] = "ALREADY_SUBMITTED" });
 

@@ -23,7 +23,9 @@ namespace Resto.Front.Api.JoFotaraPlugin
             {
                 _uiDispatcher = Dispatcher.CurrentDispatcher;
                 ready.Set();
-                Dispatcher.Run();
+                // A frame of its own rather than Dispatcher.Run(), whose one shared frame can't be
+                // run again by a later UI thread on Mono.
+                Dispatcher.PushFrame(new DispatcherFrame());
             })
             {
                 IsBackground = true,

@@ -354,6 +354,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
 
         public void Dispose()
         {
+            StopTimer();
             _subscribtions?.Dispose();
         }
 

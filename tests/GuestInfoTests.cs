@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using InProcessTill;
+using Newtonsoft.Json;
+using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.JoFotaraPlugin;
+using Resto.Front.Api.JoFotaraPlugin.Dto;
+using Resto.Front.Api.JoFotaraPlugin.Services.GuestInfo;
+using Xunit;
+
+namespace Tests
+{
+    public class GuestInfoTests : TillTest
+    {
+        private const string GuestInfo = "{\"CustomerType\":\"NIN\",\"CustomerId\":\"9871234567\",\"PostalCode\":\"11183\"," +
+                                         "\"CustomerCity\":{\"Id\":\"JO-AM\",\"Name\":\"Amman\"},\"Name\":\"Omar Haddad\",\"PhoneNo\":\"+962791234567\"}";
+
+        private static PaymentScreenButton Button => Till.PaymentScreenButtons.Single(x => x.Caption == "GI");
+
+        private static Order OpenOrder(decimal resultSum, string guestInfo)
+        {
+            var order = Till.OpenOrder(Guid.NewGuid(), resultSum);
+            if (guestInfo != null)
+                order.ExternalData["GuestInfo"] = new ExternalDataItem(guestInfo, true);
+            return order;
+        }
+
+        [Fact]
+        public void MarkFollowsTheStoredGuestInfo_ClickClearsItOrOpensTheWindow()
+        {
+            var withInfo = OpenOrder(10, GuestInfo);
+            var without = OpenOrder(10, null);
+            Till.EnterPaymentScreen(without);
+            Assert.False(Button.IsChecked);
+            Till.EnterPaymentScreen(withInfo);
+            Assert.True(Button.IsChecked);
+
+            Till.ClickPaymentScreenButton("GI", withInfo);
+            Assert.False(Button.IsChecked);
+            Assert.Equal(GuestInfo, withInfo.ExternalData["GuestInfo"].Value);
+
+            // The window: Cancel keeps what is stored, OK stores what was entered.
+            var guestInfoButton = (GuestInfoButton)DIContainer.Instance.GetHostedService<IGuestInfoButton>();
+            CustomerData shownInWindow = null;
+            guestInfoButton.ShowGuestInfoWindow = guestInfo =>
+            {
+                shownInWindow = guestInfo;
+                return null;
+            };
+            Till.ClickPaymentScreenButton("GI", withInfo);
+            Assert.Equal("Omar Haddad", shownInWindow.Name);
+            Assert.True(Button.IsChecked);
+
+            Till.EnterPaymentScreen(without);
+            Till.ClickPaymentScreenButton("GI", without);
+            Assert.Null(shownInWindow);
+            Assert.False(Button.IsChecked);
+            Assert.Empty(without.ExternalData);
+
+            guestInfoButton.ShowGuestInfoWindow = _ => new CustomerData { CustomerType = CustomerType.TN, CustomerId = "1234", Name = "Petra Foods" };
+            Till.ClickPaymentScreenButton("GI", without);
+            Assert.True(Button.IsChecked);
+            Assert.True(without.ExternalData["GuestInfo"].Hidden);
+            var stored = JsonConvert.DeserializeObject<CustomerData>(without.ExternalData["GuestInfo"].Value);
+            Assert.Equal("TN 1234 Petra Foods", $"{stored.CustomerType} {stored.CustomerId} {stored.Name}");
+        }
+
+        [Fact]
+        public void AboveTheSumGuestInfoNeedsTheMark_TheMarkedGuestIsTheCustomer()
+        {
+            var chequeTask = Cheque(Guid.NewGuid(), false, Sale("Mixed grill", 29m, 2, 16));
+            var order = Till.OpenOrder(chequeTask.OrderId, chequeTask.ResultSum);
+            order.ExternalData["GuestInfo"] = new ExternalDataItem(GuestInfo, true);
+            Till.EnterPaymentScreen(order);
+            Till.ClickPaymentScreenButton("GI", order);
+
+            Assert.Null(PrintAgain(chequeTask));
+            Assert.Contains($"Receipt {chequeTask.OrderNumber} not printed: Organization info required", Shown);
+            Assert.Empty(Stored(chequeTask.OrderId));
+            Assert.Empty(Server.Received);
+
+            Assert.Single(Print(chequeTask, GuestInfo));
+            var party = Server.Received.Last().Element(Cac + "AccountingCustomerParty").Element(Cac + "Party");
+            Assert.Equal("NIN", (string)party.Element(Cac + "PartyIdentification").Element(Cbc + "ID").Attribute("schemeID"));
+            Assert.Equal(new[] { "9871234567", "11183JO-AMJO", "Omar Haddad", "+962791234567" },
+                new[] { "PartyIdentification", "PostalAddress", "PartyLegalEntity", "AccountingContact" }.Select(x => party.Element(Cac + x).Value));
+
+            // Below the sum, and with no guest info, the receipt goes out without a customer.
+            var belowTheSum = Cheque(Guid.NewGuid(), false, Sale("Tea", 1.16m, 2, 16));
+            order = Till.OpenOrder(belowTheSum.OrderId, belowTheSum.ResultSum);
+            order.ExternalData["GuestInfo"] = new ExternalDataItem(GuestInfo, true);
+            Till.EnterPaymentScreen(order);
+            Till.ClickPaymentScreenButton("GI", order);
+            Assert.Single(PrintAgain(belowTheSum));
+            Assert.Single(Print(Cheque(Guid.NewGuid(), false, Sale("Mixed grill", 29m, 2, 16))));
+            Assert.All(Server.Received.Skip(1), x => Assert.True(x.Element(Cac + "AccountingCustomerParty").IsEmpty));
+        }
+    }
+}
