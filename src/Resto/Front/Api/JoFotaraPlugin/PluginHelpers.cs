@@ -30,7 +30,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
         /// <summary>
         /// Builds the invoice for one cheque. Refunds and cancellations are both treated as returns
         /// in the invoice type and subtype. Line figures and header totals come only from sales
-        /// with non-zero amount and sum.
+        /// with non-zero amount and sum. customerData, when given, is the invoice's customer.
         /// </summary>
         public static JoFotaraInvoice CreateXmlRequest(ChequeTask chequeTask, CustomerData customerData)
         {
