@@ -219,8 +219,10 @@ namespace InProcessTill
             {
                 Say($"  choose 1 {yesButtonText} / 2 {noButtonText} / 3 {cancelButtonText}:");
                 var answer = Console.ReadLine()?.Trim();
-                var index = answer == null ? 0 : Array.FindIndex(buttons, x => x.Equals(answer, StringComparison.OrdinalIgnoreCase) || (Array.IndexOf(buttons, x) + 1).ToString() == answer);
-                if (index < 0)
+                var index = answer == null ? 0
+                    : int.TryParse(answer, out var number) ? number - 1
+                    : Array.FindIndex(buttons, x => x.Equals(answer, StringComparison.OrdinalIgnoreCase));
+                if (index < 0 || index >= buttons.Length)
                     continue;
                 Say($"  -> {buttons[index]}");
                 return index == 0 ? true : index == 1 ? false : (bool?)null;
