@@ -94,8 +94,6 @@ namespace InProcessTill
             button.Callback((order, this, this, (button.Id, button.Caption, button.IsChecked, button.Caption)));
         }
 
-        public void ClickPluginsMenuButton(string caption) => PluginsMenuButtons[caption]((this, null));
-
         public void ChangeCulture(CultureInfo culture, CultureInfo uiCulture)
         {
             Culture = culture;
