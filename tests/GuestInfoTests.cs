@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using InProcessTill;
 using Newtonsoft.Json;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.JoFotaraPlugin;
 using Resto.Front.Api.JoFotaraPlugin.Dto;
 using Resto.Front.Api.JoFotaraPlugin.Services.GuestInfo;
@@ -17,19 +16,11 @@ namespace Tests
 
         private static PaymentScreenButton Button => Till.PaymentScreenButtons.Single(x => x.Caption == "GI");
 
-        private static Order OpenOrder(decimal resultSum, string guestInfo)
-        {
-            var order = Till.OpenOrder(Guid.NewGuid(), resultSum);
-            if (guestInfo != null)
-                order.ExternalData["GuestInfo"] = new ExternalDataItem(guestInfo, true);
-            return order;
-        }
-
         [Fact]
         public void MarkFollowsTheStoredGuestInfo_ClickClearsItOrOpensTheWindow()
         {
-            var withInfo = OpenOrder(10, GuestInfo);
-            var without = OpenOrder(10, null);
+            var withInfo = OpenOrder(Guid.NewGuid(), 10, GuestInfo);
+            var without = OpenOrder(Guid.NewGuid(), 10, null);
             Till.EnterPaymentScreen(without);
             Assert.False(Button.IsChecked);
             Till.EnterPaymentScreen(withInfo);
@@ -69,8 +60,7 @@ namespace Tests
         public void AboveTheSumGuestInfoNeedsTheMark_TheMarkedGuestIsTheCustomer()
         {
             var chequeTask = Cheque(Guid.NewGuid(), false, Sale("Mixed grill", 29m, 2, 16));
-            var order = Till.OpenOrder(chequeTask.OrderId, chequeTask.ResultSum);
-            order.ExternalData["GuestInfo"] = new ExternalDataItem(GuestInfo, true);
+            var order = OpenOrder(chequeTask.OrderId, chequeTask.ResultSum, GuestInfo);
             Till.EnterPaymentScreen(order);
             Till.ClickPaymentScreenButton("GI", order);
 
@@ -87,8 +77,7 @@ namespace Tests
 
             // Below the sum, and with no guest info, the receipt goes out without a customer.
             var belowTheSum = Cheque(Guid.NewGuid(), false, Sale("Tea", 1.16m, 2, 16));
-            order = Till.OpenOrder(belowTheSum.OrderId, belowTheSum.ResultSum);
-            order.ExternalData["GuestInfo"] = new ExternalDataItem(GuestInfo, true);
+            order = OpenOrder(belowTheSum.OrderId, belowTheSum.ResultSum, GuestInfo);
             Till.EnterPaymentScreen(order);
             Till.ClickPaymentScreenButton("GI", order);
             Assert.Single(PrintAgain(belowTheSum));

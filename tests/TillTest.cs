@@ -90,11 +90,16 @@ namespace Tests
         /// </summary>
         protected static List<Document> Print(ChequeTask chequeTask, string guestInfo = null, params string[] answers)
         {
-            var order = Till.OpenOrder(chequeTask.OrderId, chequeTask.ResultSum);
+            Till.EnterPaymentScreen(OpenOrder(chequeTask.OrderId, chequeTask.ResultSum, guestInfo));
+            return PrintAgain(chequeTask, answers);
+        }
+
+        protected static Order OpenOrder(Guid id, decimal resultSum, string guestInfo)
+        {
+            var order = Till.OpenOrder(id, resultSum);
             if (guestInfo != null)
                 order.ExternalData["GuestInfo"] = new ExternalDataItem(guestInfo, true);
-            Till.EnterPaymentScreen(order);
-            return PrintAgain(chequeTask, answers);
+            return order;
         }
 
         protected static List<Document> PrintAgain(ChequeTask chequeTask, params string[] answers)
