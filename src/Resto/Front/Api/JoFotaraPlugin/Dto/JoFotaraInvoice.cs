@@ -68,15 +68,14 @@ public class JoFotaraInvoice : IXmlSerializable
     /// <summary>
     /// Each entry holds the InvoiceTypeCode name attribute, the InvoiceTypeCode value, the suffix
     /// added to the ID, UUID and counter, and the suffix of the original invoice that a return
-    /// points back to. The types with an empty fourth value are the ones IsReturn leaves out, so no
-    /// BillingReference is written for them.
+    /// points back to. Only the returns, the types IsReturn lists, have a fourth value.
     /// </summary>
     private static readonly Dictionary<EnumInvoiceType, (string NameInvoiceType, string ValueInvoiceType, string InvoiceLetter, string ReturnInvoiceLetter)> _invoiceTypeMap
         = new()
         {
             { EnumInvoiceType.CreateNewCashIncomeInvoice, ("011", "388", "CNC", string.Empty) },
             { EnumInvoiceType.CreateNewReceivableIncomeInvoice, ("021", "388", "CNR", string.Empty) },
-            { EnumInvoiceType.CreateReturnCashIncomeInvoice, ("011", "381", "CRC", string.Empty) },
+            { EnumInvoiceType.CreateReturnCashIncomeInvoice, ("011", "381", "CRC", "CNC") },
             { EnumInvoiceType.CreateReturnReceivableIncomeInvoice, ("021", "381", "CRR", "CNC") },
             { EnumInvoiceType.CreateNewCashGeneralSalesInvoice, ("012", "388", "CNCGS", string.Empty) },
             { EnumInvoiceType.CreateNewReceivableGeneralSalesInvoice, ("022", "388", "CNRGS", string.Empty) },
@@ -84,7 +83,7 @@ public class JoFotaraInvoice : IXmlSerializable
             { EnumInvoiceType.CreateReturnReceivableGeneralSalesInvoice, ("022", "381", "CRRGS", "CNCGS") },
             { EnumInvoiceType.CreateNewCashSpecialSalesInvoice, ("013", "388", "CNCSS", string.Empty) },
             { EnumInvoiceType.CreateNewReceivableSpecialSalesInvoice, ("023", "388", "CNRSS", string.Empty) },
-            { EnumInvoiceType.CreateReturnCashSpecialSalesInvoice, ("013", "381", "CRCSS", string.Empty) },
+            { EnumInvoiceType.CreateReturnCashSpecialSalesInvoice, ("013", "381", "CRCSS", "CNCSS") },
             { EnumInvoiceType.CreateReturnReceivableSpecialSalesInvoice, ("023", "381", "CRRSS", "CNCSS") }
         };
 
@@ -447,11 +446,11 @@ public class JoFotaraInvoice : IXmlSerializable
     /// Types listed here get no tax elements at document or line level. A type is matched only if
     /// it is named here.
     /// </summary>
-    private bool IsIncomeInvoiceType() => InvoiceType is EnumInvoiceType.CreateNewCashIncomeInvoice or EnumInvoiceType.CreateReturnReceivableIncomeInvoice or EnumInvoiceType.CreateReturnCashIncomeInvoice;
+    private bool IsIncomeInvoiceType() => InvoiceType is EnumInvoiceType.CreateNewCashIncomeInvoice or EnumInvoiceType.CreateNewReceivableIncomeInvoice or EnumInvoiceType.CreateReturnReceivableIncomeInvoice or EnumInvoiceType.CreateReturnCashIncomeInvoice;
 
     /// <summary>
     /// Types listed here get Note, BillingReference and PaymentMeans. Each of them has a non-empty
     /// return suffix in the map.
     /// </summary>
-    private bool IsReturn() => InvoiceType is EnumInvoiceType.CreateReturnReceivableIncomeInvoice or EnumInvoiceType.CreateReturnCashGeneralSalesInvoice or EnumInvoiceType.CreateReturnReceivableGeneralSalesInvoice or EnumInvoiceType.CreateReturnReceivableSpecialSalesInvoice;
+    private bool IsReturn() => InvoiceType is EnumInvoiceType.CreateReturnCashIncomeInvoice or EnumInvoiceType.CreateReturnReceivableIncomeInvoice or EnumInvoiceType.CreateReturnCashSpecialSalesInvoice or EnumInvoiceType.CreateReturnCashGeneralSalesInvoice or EnumInvoiceType.CreateReturnReceivableGeneralSalesInvoice or EnumInvoiceType.CreateReturnReceivableSpecialSalesInvoice;
 }
