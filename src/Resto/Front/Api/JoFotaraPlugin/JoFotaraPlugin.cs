@@ -46,10 +46,10 @@ namespace Resto.Front.Api.JoFotaraPlugin
 
         public void Dispose()
         {
-            // Dispose reverses startup: the UI dispatcher stops, then the processor registration
-            // is released.
-            RestoWindowRoutines.ShutdownUiDispatcher();
+            // Dispose reverses startup: the processor registration is released, then the UI
+            // dispatcher stops.
             _subscribtions?.Dispose();
+            RestoWindowRoutines.ShutdownUiDispatcher();
         }
     }
 }

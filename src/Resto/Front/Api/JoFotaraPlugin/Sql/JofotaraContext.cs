@@ -105,12 +105,12 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 						// below.
 						File.Delete(fullPath);
 						PluginContext.Log.Info("CreateDB :: old db has been archived to " + zipPath);
+						PluginContext.Operations.AddNotificationMessage("DB backup completed .", PluginHelpers.FrontName, TimeSpan.FromSeconds(30));
 					}
 					catch (Exception ex)
 					{
 						PluginContext.Log.Error("CreateDB :: Error on create archive.", ex);
 					}
-					PluginContext.Operations.AddNotificationMessage("DB backup completed .", PluginHelpers.FrontName, TimeSpan.FromSeconds(30));
 				}
 				else
 				{
@@ -171,7 +171,6 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 		}
 
 		private object lockShiftControlDBContext = new object();
-		private object lockShiftControlDBContext1 = new object();
 
 		public JofotaraContext(string connection) : base(connection, mappingSource) { }
 		public JofotaraContext(IDbConnection connection) : base(connection, mappingSource) { }
@@ -268,7 +267,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 			var currentMethodName = currentStackFrame.GetMethod().Name;
 			try
 			{
-				lock (lockShiftControlDBContext1)
+				lock (lockShiftControlDBContext)
 				{
 					Log.Info($"Sql.{currentMethodName}  :: started.");
 					action.Invoke();
