@@ -75,14 +75,20 @@ namespace Tests
             Assert.Equal(new[] { "9871234567", "11183JO-AMJO", "Omar Haddad", "+962791234567" },
                 new[] { "PartyIdentification", "PostalAddress", "PartyLegalEntity", "AccountingContact" }.Select(x => party.Element(Cac + x).Value));
 
-            // Below the sum, and with no guest info, the receipt goes out without a customer.
+            // Below the sum, unmarked or with no guest info, the receipt goes out without a
+            // customer; above it, no guest info is refused too.
             var belowTheSum = Cheque(Guid.NewGuid(), false, Sale("Tea", 1.16m, 2, 16));
             order = OpenOrder(belowTheSum.OrderId, belowTheSum.ResultSum, GuestInfo);
             Till.EnterPaymentScreen(order);
             Till.ClickPaymentScreenButton("GI", order);
             Assert.Single(PrintAgain(belowTheSum));
-            Assert.Single(Print(Cheque(Guid.NewGuid(), false, Sale("Mixed grill", 29m, 2, 16))));
+            Assert.Single(Print(Cheque(Guid.NewGuid(), false, Sale("Tea", 1.16m, 2, 16))));
             Assert.All(Server.Received.Skip(1), x => Assert.True(x.Element(Cac + "AccountingCustomerParty").IsEmpty));
+
+            var withoutInfo = Cheque(Guid.NewGuid(), false, Sale("Mixed grill", 29m, 2, 16));
+            Assert.Null(Print(withoutInfo));
+            Assert.Contains($"Receipt {withoutInfo.OrderNumber} not printed: Organization info required", Shown);
+            Assert.Equal(3, Server.Received.Count);
         }
     }
 }

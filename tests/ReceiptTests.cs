@@ -109,9 +109,11 @@ namespace Tests
             var chequeTask = Cheque(Guid.NewGuid(), false,
                 Sale("Mansaf", 10m, 1, 15, increase: 1.5m),
                 Sale("Kunafa", 4m, 2, 16, increase: 2m),
+                Sale("Falafel", 3m, 2, 16, discount: 1m, increase: 0.5m),
                 Sale("Water", 0.5m, 2, null),
                 Sale("Lemonade", 2m, 3, 4, discount: 1m),
-                Sale("Juice", 5m, 2, 4, discount: 1m));
+                Sale("Juice", 5m, 2, 4, discount: 1m),
+                Sale("Saffron", 30m, 0.3m, 16, discount: 7m));
 
             Assert.Single(Print(chequeTask));
 
@@ -120,11 +122,13 @@ namespace Tests
             {
                 "Mansaf 1 x 10 - 0 = 10 VAT 16",
                 "Kunafa 2 x 4 - 0 = 8 VAT 16",
+                "Falafel 2 x 3 - 1 = 5 VAT 16",
                 "Water 2 x 0.5 - 0 = 1 VAT 16",
                 "Lemonade 1 x 2 - 0.3333333333333333333333333334 = 1.6666666666666666666666666666 VAT 4",
                 "Lemonade 2 x 2 - 0.6666666666666666666666666666 = 3.3333333333333333333333333334 VAT 4",
                 "Juice 2 x 5 - 1 = 9 VAT 4",
-                "Surcharge (VAT 16 %) 1 x 3.5 - 0 = 3.5 VAT 16"
+                "Saffron 0.3 x 30 - 6.9999999999999999999999999999 = 2.0000000000000000000000000001 VAT 16",
+                "Surcharge (VAT 16 %) 1 x 4 - 0 = 4 VAT 16"
             }, stored.Sales.Select(x => string.Format(CultureInfo.InvariantCulture, "{0} {1:G29} x {2:G29} - {3:G29} = {4:G29} VAT {5:G29}",
                 x.Name, x.Amount, x.Price, x.DiscountSum, x.Sum, x.Vat)));
         }

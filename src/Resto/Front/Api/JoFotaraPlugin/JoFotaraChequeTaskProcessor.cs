@@ -80,6 +80,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
 
         public void Dispose()
         {
+            StopTimer();
             _subscribtions?.Dispose();
         }
 
@@ -198,11 +199,10 @@ namespace Resto.Front.Api.JoFotaraPlugin
                     // Переносим НДС с надбавки в отдельную позицию
                     if (_chequeSale.IncreaseSum > 0)
                     {
-                        // The base line for a surcharged item is Amount * Price with its discount
-                        // and increase cleared. A line with both an increase and a discount
-                        // therefore loses the discount. For example, 2 x 5.00 gives a base Sum of
-                        // 10.00.
-                        decimal increasePrice = (_chequeSale.Amount ?? 0M) * (_chequeSale.Price ?? 0M);
+                        // The base line for a surcharged item is Amount * Price less its discount,
+                        // with the increase cleared. For example, 2 x 5.00 with a discount of 1.00
+                        // gives a base Sum of 9.00.
+                        decimal increasePrice = (_chequeSale.Amount ?? 0M) * (_chequeSale.Price ?? 0M) - (_chequeSale.DiscountSum ?? 0M);
                         // The whole IncreaseSum is taken as the value of the surcharge line. It is
                         // not split by quantity.
                         decimal increaseVat = (decimal)_chequeSale.IncreaseSum;
@@ -217,7 +217,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
                                 guestName: _chequeSale.GuestName,
                                 section: _chequeSale.Section,
                                 vat: _chequeSale.Vat,
-                                discountSum: 0M,
+                                discountSum: _chequeSale.DiscountSum,
                                 increaseSum: 0M,
                                 sum: increasePrice,
                                 taxId: _chequeSale.TaxId,
@@ -228,7 +228,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
                                 Comment = _chequeSale.Comment,
                                 CommodityCode = _chequeSale.CommodityCode,
                                 CommodityMark = _chequeSale.CommodityMark,
-                                Discount = 0,
+                                Discount = _chequeSale.Discount,
                                 Increase = 0,
                                 ItemCategory = _chequeSale.ItemCategory,
                                 Contractor = _chequeSale.Contractor,
@@ -307,11 +307,12 @@ namespace Resto.Front.Api.JoFotaraPlugin
                         decimal _amountDiscount = _oneDiscount * _countPos;
                         // This is the remainder lost in the division. For example,
                         // 3.3333333333333333333333333333 * 3 - 10 gives
-                        // -0.0000000000000000000000000001. Whenever it is not zero, one unit is
-                        // split off to absorb it.
+                        // -0.0000000000000000000000000001. Whenever it is not zero over more than
+                        // one unit, one unit is split off to absorb it; a weighed line below one
+                        // unit stays whole.
                         decimal _checkDiscount = _amountDiscount - (decimal)_chequeSale.DiscountSum;
                         // Добавляем позицию со скидкой, в которой нет скидки в 1 копейку
-                        if (_checkDiscount != 0)
+                        if (_checkDiscount != 0 && _countPos > 1)
                         {
                             // The split-off unit is removed from the count, so the two lines still
                             // add up to the original quantity.
@@ -606,10 +607,13 @@ namespace Resto.Front.Api.JoFotaraPlugin
             // while a running pass sees the cancellation.
             _timer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             // A pass already running is not stopped at once. It checks the token only after
-            // finishing the current order.
+            // finishing the current order, and the lock waits for that.
             _cts?.Cancel();
-            _timer?.Dispose();
-            _timer = null;
+            lock (_activeTasksLock)
+            {
+                _timer?.Dispose();
+                _timer = null;
+            }
             PluginContext.Log.Info($"StopTimer :: finished");
         }
 

@@ -65,10 +65,9 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
         {
             CustomerData organizationInfo = _guestInfoButton.GetGuestInfo(order);
             decimal targetSum = order.ResultSum;
-            // This throws only when guest info exists, the order total exceeds
-            // OrganizationDetailsSum and the guest info button is unchecked. Otherwise an
-            // unchecked button means the receipt is sent without customer data.
-            if (organizationInfo != null && targetSum > _settingsService.OrganizationDetailsSum && !_guestInfoButton.IsChecked)
+            // Above OrganizationDetailsSum the receipt needs guest info marked with the guest info
+            // button. Below it an unchecked button means the receipt is sent without customer data.
+            if ((organizationInfo == null || !_guestInfoButton.IsChecked) && targetSum > _settingsService.OrganizationDetailsSum)
             {
                 throw new PaymentActionFailedException("Organization info required", false);
             }
@@ -134,22 +133,22 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                     }; ;
                     decimal sum;
                     // This is checked before the discount branch, so a line with both a surcharge
-                    // and a discount is sent at Amount × Price with discount and increase zeroed.
-                    // The surcharge itself moves to a separate position.
+                    // and a discount is sent at Amount × Price less its discount, with the increase
+                    // zeroed. The surcharge itself moves to a separate position.
                     if (orgSale.IncreaseSum.GetValueOrDefault(0) > 0)
                     {
-                        sum = orgSale.Amount.GetValueOrDefault(0) * orgSale.Price.GetValueOrDefault(0);
+                        sum = orgSale.Amount.GetValueOrDefault(0) * orgSale.Price.GetValueOrDefault(0) - orgSale.DiscountSum.GetValueOrDefault(0);
                         decimal surchargeSum = orgSale.IncreaseSum.GetValueOrDefault(0);
 
                         orgTask.Sales.Add(new ChequeSale(orgSale.Name, orgSale.Code, orgSale.Price, orgSale.Amount,
-                            orgSale.GuestName, orgSale.Section, orgSale.Vat, 0, 0, sum,
+                            orgSale.GuestName, orgSale.Section, orgSale.Vat, orgSale.DiscountSum, 0, sum,
                             orgSale.TaxId, orgSale.TransferType)
                         {
                             IsTaxable = orgSale.IsTaxable,
                             Comment = orgSale.Comment,
                             CommodityCode = orgSale.CommodityCode,
                             CommodityMark = orgSale.CommodityMark,
-                            Discount = 0,
+                            Discount = orgSale.Discount,
                             Increase = 0,
                             ItemCategory = orgSale.ItemCategory,
                             Contractor = orgSale.Contractor,
@@ -205,13 +204,14 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                         decimal sumCheck = sumLine * amount;
                         decimal remain = sumCheck - orgSale.DiscountSum.GetValueOrDefault();
 
-                        // When the even share does not add up, one unit is split off to carry the
-                        // correction. Example: Price 20, Amount 3, DiscountSum 10 gives sumLine
+                        // When the even share does not add up over more than one unit, one unit is
+                        // split off to carry the correction; a weighed line below one unit stays
+                        // whole. Example: Price 20, Amount 3, DiscountSum 10 gives sumLine
                         // 3.3333333333333333333333333333 and remain
                         // -0.0000000000000000000000000001. The single unit gets discount
                         // 3.3333333333333333333333333334 and the other two get
                         // 6.6666666666666666666666666666, which together make exactly 10.
-                        if (remain != decimal.Zero)
+                        if (remain != decimal.Zero && amount > decimal.One)
                         {
                             amount = amount - decimal.One;
                             decimal salesum = sumLine - remain;
@@ -377,15 +377,19 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
 
         /// <summary>
         /// Cancelling the token makes a running BackgroundService stop after the order it is
-        /// currently sending. The timer is nulled so the next StartTimer builds a fresh one.
+        /// currently sending, and StopTimer waits for that. The timer is nulled so the next
+        /// StartTimer builds a fresh one.
         /// </summary>
         private void StopTimer()
         {
             PluginContext.Log.Info("StopTimer :: started");
             _timer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             _cts?.Cancel();
-            _timer?.Dispose();
-            _timer = null;
+            lock (_activeTasksLock)
+            {
+                _timer?.Dispose();
+                _timer = null;
+            }
             PluginContext.Log.Info("StopTimer :: finished");
         }
 
