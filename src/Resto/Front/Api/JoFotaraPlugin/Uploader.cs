@@ -18,16 +18,16 @@ namespace Resto.Front.Api.JoFotaraPlugin
 
         public Uploader()
         {
-            _url = new Uri(Resto.Front.Api.JoFotaraPlugin.Properties.Settings.Default.BaseUrl);
+            _url = new Uri(Settings.Default.BaseUrl);
             // After 60 seconds the send is cancelled. Below, that surfaces as the "canceled by
             // timeout" exception.
-            _client = new System.Net.Http.HttpClient
+            _client = new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(60)
             };
             _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            _client.DefaultRequestHeaders.Add("Client-Id", Resto.Front.Api.JoFotaraPlugin.Properties.Settings.Default.ClientId);
-            _client.DefaultRequestHeaders.Add("Secret-Key", Resto.Front.Api.JoFotaraPlugin.Properties.Settings.Default.SecretKey);
+            _client.DefaultRequestHeaders.Add("Client-Id", Settings.Default.ClientId);
+            _client.DefaultRequestHeaders.Add("Secret-Key", Settings.Default.SecretKey);
             _client.DefaultRequestHeaders.Add("Cookie", "stickounet=4fdb7136e666916d0e373058e9e5c44e|7480c8b0e4ce7933ee164081a50488f1");
             PluginContext.Log.Info("Uploader started");
         }

@@ -130,7 +130,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                         TaricCode = originalSale.TaricCode,
                         IsCalculated = originalSale.IsCalculated,
                         IsSplitVat = originalSale.IsSplitVat
-                    }; ;
+                    };
                     decimal sum;
                     // This is checked before the discount branch, so a line with both a surcharge
                     // and a discount is sent at Amount × Price less its discount, with the increase
@@ -418,7 +418,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                     }
 
                     PluginContext.Log.Info(
-                        $"BackgroundSender  :: Found not sending SALE and Refund orders {unfinishedSale?.Count}/{unfinishedSale?.Where(x => !x.IsRefund)?.Count()}/{unfinishedSale?.Where(x => x.IsRefund)?.Count()}.");
+                        $"BackgroundSender  :: Found not sending SALE and Refund orders {unfinishedSale.Count}/{unfinishedSale.Count(x => !x.IsRefund)}/{unfinishedSale.Count(x => x.IsRefund)}.");
 
                     // Records are sent oldest first, without customer data. A failing order is
                     // logged and the loop moves on, and cancellation is checked after each order.

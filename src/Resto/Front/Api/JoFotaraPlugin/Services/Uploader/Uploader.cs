@@ -70,12 +70,12 @@ namespace Resto.Front.Api.JoFotaraPlugin.Services.Uploader
                         // An HttpClient timeout completes the task as canceled, not faulted.
                         if (x.IsCanceled)
                         {
-                            throw new Exception("Operation was canceled by timeout.", (Exception)x.Exception);
+                            throw new Exception("Operation was canceled by timeout.", x.Exception);
                         }
 
                         if (x.IsFaulted)
                         {
-                            throw new Exception("Operation faulted.", (Exception)x.Exception);
+                            throw new Exception("Operation faulted.", x.Exception);
                         }
 
                         return x.Result;
