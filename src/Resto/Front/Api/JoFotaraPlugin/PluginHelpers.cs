@@ -55,20 +55,20 @@ namespace Resto.Front.Api.JoFotaraPlugin
             }
 
             var invSubType = chequeTask.IsRefund || chequeTask.IsCancellation ? "return" : "new";
-            var headers = new JoFotaraInvoice(
+            var invoice = new JoFotaraInvoice(
                 $"{chequeTask.OrderNumber}",
                 chequeTask.OrderId,
                 chequeTask.OpenTime,
                 invType,
                 invSubType,
                 $"{chequeTask.OrderNumber}");
-            headers.SellerData = new SellerData
+            invoice.SellerData = new SellerData
             {
                 Name = Settings.Default.SellerName,
                 TaxId = Settings.Default.SellerTaxId,
                 IncomingSource = Settings.Default.IncomingSequenceNumber
             };
-            headers.CustomerData = customerData;
+            invoice.CustomerData = customerData;
             foreach (var sale in chequeTask.Sales)
             {
                 // A line with zero quantity or zero sum is left out of the invoice and out of
@@ -85,7 +85,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
                         (invType == EnumInvoiceType.CreateReturnCashIncomeInvoice) ||
                         (invType == EnumInvoiceType.CreateReturnReceivableIncomeInvoice))
                     {
-                        headers.Items.Add(new InvoiceItem
+                        invoice.Items.Add(new InvoiceItem
                         {
                             Number = sale.Code,
                             Qty = sale.Amount ?? 0,
@@ -109,7 +109,7 @@ namespace Resto.Front.Api.JoFotaraPlugin
                         var taxItem = (lineExt * tax).StupidRound(9);
                         var rounding = lineExt + taxItem;
                         var exclusive = (price * (sale.Amount ?? 0)).StupidRound(9);
-                        headers.Items.Add(new InvoiceItem
+                        invoice.Items.Add(new InvoiceItem
                         {
                             Number = sale.Code,
                             Qty = sale.Amount ?? 0,
@@ -127,12 +127,12 @@ namespace Resto.Front.Api.JoFotaraPlugin
             }
             // Header totals are sums over the lines just built, so they agree with the lines by
             // construction. With no lines, every total is 0.
-            headers.TotalDiscount = headers?.Items?.Sum(x => x.Discount) ?? 0;
-            headers.TotalTax = headers?.Items?.Sum(x => x.TaxAmount) ?? 0;
-            headers.TotalSumWoDiscount = headers?.Items?.Sum(x => x.TaxExclusiveAmountItem) ?? 0;
-            headers.TotalSum = headers?.Items?.Sum(x => x.RoundingAmount) ?? 0;
-            PluginContext.Log.Info(headers.ToJson());
-            return headers;
+            invoice.TotalDiscount = invoice.Items.Sum(x => x.Discount);
+            invoice.TotalTax = invoice.Items.Sum(x => x.TaxAmount);
+            invoice.TotalSumWoDiscount = invoice.Items.Sum(x => x.TaxExclusiveAmountItem);
+            invoice.TotalSum = invoice.Items.Sum(x => x.RoundingAmount);
+            PluginContext.Log.Info(invoice.ToJson());
+            return invoice;
         }
 
         private static EnumInvoiceType GetInvoiceByTypeOne(ChequeTask chequeTask)
@@ -284,13 +284,13 @@ namespace Resto.Front.Api.JoFotaraPlugin
         /// <summary>
         /// Null or empty input gives an empty string, not an encoding of zero bytes.
         /// </summary>
-        public static string Base64Encode(this string emptyString)
+        public static string Base64Encode(this string text)
         {
-            if (string.IsNullOrEmpty(emptyString))
+            if (string.IsNullOrEmpty(text))
                 return string.Empty;
 
-            var bytesOfEmptyString = Encoding.UTF8.GetBytes(emptyString);
-            return Convert.ToBase64String(bytesOfEmptyString);
+            var bytes = Encoding.UTF8.GetBytes(text);
+            return Convert.ToBase64String(bytes);
         }
 
         public static string FrontName => "JoFatora";

@@ -308,18 +308,16 @@ public class JoFotaraInvoice : IXmlSerializable
 
         // TaxExclusiveAmount is derived here: TotalSum minus TotalTax, e.g. 11.6 - 1.6 = 10.
         // TotalTax is subtracted even for types that omit TaxTotal.
-        var x = TotalSum;
-        var y = TotalSum - TotalTax;
-        var stupidRoundX = x.StupidRound(9);
-        var stupidRoundY = y.StupidRound(9);
+        var taxInclusiveAmount = TotalSum.StupidRound(9);
+        var taxExclusiveAmount = (TotalSum - TotalTax).StupidRound(9);
         writer.WriteStartElement("cbc", "TaxExclusiveAmount", null);
         writer.WriteAttributeString("", "currencyID", null, "JO");
-        writer.WriteValue(stupidRoundY.Round9());
+        writer.WriteValue(taxExclusiveAmount.Round9());
         writer.WriteEndElement();
 
         writer.WriteStartElement("cbc", "TaxInclusiveAmount", null);
         writer.WriteAttributeString("", "currencyID", null, "JO");
-        writer.WriteValue(stupidRoundX.Round9());
+        writer.WriteValue(taxInclusiveAmount.Round9());
         writer.WriteEndElement();
 
         writer.WriteStartElement("cbc", "AllowanceTotalAmount", null);

@@ -26,13 +26,12 @@ internal static class StringExtension
     /// Null or empty input gives an empty string. Otherwise the result is UTF-8 bytes in Base64,
     /// e.g. "abc" gives "YWJj".
     /// </summary>
-    public static string Base64Encode(this string emptyString)
+    public static string Base64Encode(this string text)
     {
-        if (string.IsNullOrEmpty(emptyString))
+        if (string.IsNullOrEmpty(text))
             return string.Empty;
 
-        var bytes = Encoding.UTF8.GetBytes(emptyString);
-        var base64String = Convert.ToBase64String(bytes);
-        return base64String;
+        var bytes = Encoding.UTF8.GetBytes(text);
+        return Convert.ToBase64String(bytes);
     }
 }
