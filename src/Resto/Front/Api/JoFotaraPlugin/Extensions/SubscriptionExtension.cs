@@ -21,7 +21,7 @@ internal static class SubscriptionExtension
 
         subscriptions.Add(notificationService
             .CurrentCultureChanged
-            .Subscribe(xc => ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+            .Subscribe(cultures => ReinitializeCultureSubscribe(cultures.Item1, cultures.Item2)));
 
         // The host must already be built here, because the cheque task processor is resolved from
         // its services.

@@ -47,7 +47,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 			{
 				// A missing or unreadable file throws here and leaves length at 0, so it never
 				// counts as critical.
-				length = new FileInfo(fname)?.Length ?? 0L;
+				length = new FileInfo(fname).Length;
 			}
 			catch
 			{
@@ -73,7 +73,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 			}
 		}
 
-		private static readonly string dbName = "jofotara_001.sdf";
+		private static readonly string dbName = $"jofotara_{PluginHelpers.VersionDB}.sdf";
 		private static MappingSource mappingSource = new AttributeMappingSource();
 
 		public static void CreateDB(Guid? Id, bool _debug, out JofotaraContext instance)
@@ -139,7 +139,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 					_instance.CreateDatabase();
 					_instance.SubmitChanges();
 
-					PluginContext.Log.Info("Database " + dbName + " v.001 not found and created successful.");
+					PluginContext.Log.Info("Database " + dbName + " v." + PluginHelpers.VersionDB + " not found and created successful.");
 				}
 
 				PluginContext.Log.Info("Database found. Connection successful.");
@@ -230,7 +230,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 			{
 				// A row counts as unfinished while either flag is false.
 				return _instance.Orders
-					.Where(o => !o.Completed1 || !o.Completed2)?.ToList() ?? new List<Orders>();
+					.Where(o => !o.Completed1 || !o.Completed2).ToList();
 			});
 		}
 
@@ -257,7 +257,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 			catch (Exception ex)
 			{
 				Log.Error($"Sql.{currentMethodName} :: Database operation failed: " + ExceptionMessages(ex));
-				throw new Exception($"Database Error.");
+				throw new Exception("Database Error.");
 			}
 		}
 
@@ -277,7 +277,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Sql
 			catch (Exception ex)
 			{
 				Log.Error($"Sql.{currentMethodName} :: Database operation failed: " + ExceptionMessages(ex));
-				throw new Exception($"Database Error.");
+				throw new Exception("Database Error.");
 			}
 		}
 
