@@ -185,19 +185,19 @@ namespace Resto.Front.Api.JoFotaraPlugin
         /// </summary>
         internal static T FromJsonBinary<T>(this Binary data) where T : class
         {
-            T outString = null;
+            T result = null;
             try
             {
                 if (data != null)
                 {
-                    outString = Encoding.UTF8.GetString(data.ToArray()).FromJson<T>();
+                    result = Encoding.UTF8.GetString(data.ToArray()).FromJson<T>();
                 }
             }
             catch (Exception e)
             {
                 PluginContext.Log.Error("FromJsonBinary :: " + e.Message, e);
             }
-            return outString;
+            return result;
         }
 
         internal static byte[] ToJsonBinary(this object obj)

@@ -16,18 +16,18 @@ internal static class ConvertExtension
     /// </summary>
     internal static T FromJsonBinary<T>(this Binary data) where T : class
     {
-        var temp = default(T);
+        var result = default(T);
         try
         {
             if (data != null)
-                temp = Encoding.UTF8.GetString(data.ToArray()).TryDeserialize<T>();
+                result = Encoding.UTF8.GetString(data.ToArray()).TryDeserialize<T>();
         }
         catch (Exception e)
         {
             PluginContext.Log.Error("FromJsonBinary :: " + e.Message, e);
         }
 
-        return temp;
+        return result;
     }
 
     internal static byte[] ToJsonBinary(this object obj) => Encoding.UTF8.GetBytes(ToJson(obj));
