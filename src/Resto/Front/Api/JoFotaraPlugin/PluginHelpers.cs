@@ -10,7 +10,10 @@ using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.JoFotaraPlugin.Dto;
+using Resto.Front.Api.JoFotaraPlugin.Extensions;
 using Resto.Front.Api.JoFotaraPlugin.Properties;
+using Resto.Front.Api.JoFotaraPlugin.Services.Uploader;
+using Resto.Front.Api.JoFotaraPlugin.Sql;
 
 namespace Resto.Front.Api.JoFotaraPlugin
 {
@@ -133,6 +136,18 @@ namespace Resto.Front.Api.JoFotaraPlugin
             invoice.TotalSum = invoice.Items.Sum(x => x.RoundingAmount);
             PluginContext.Log.Info(invoice.ToJson());
             return invoice;
+        }
+
+        /// <summary>
+        /// Sends a stored order again, without customer data, and marks it done once JoFotara
+        /// accepts it. Any failure throws, and the order stays unfinished.
+        /// </summary>
+        internal static void SendStoredOrder(Orders order, IUploader uploader, JofotaraContext context)
+        {
+            ChequeTask chequeTask = order.ChequeTask.FromJsonBinary<ChequeTask>();
+            JoFotaraInvoice request = CreateXmlRequest(chequeTask, null);
+            uploader.DirectRequest<JoFotaraInvoice, JoFotaraResponse>(request).CheckAccepted();
+            context.UpdateRequest(chequeTask);
         }
 
         private static EnumInvoiceType GetInvoiceByTypeOne(ChequeTask chequeTask)

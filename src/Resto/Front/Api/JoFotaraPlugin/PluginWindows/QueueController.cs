@@ -4,9 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Resto.Front.Api.Data.Device.Tasks;
-using Resto.Front.Api.JoFotaraPlugin.Dto;
-using Resto.Front.Api.JoFotaraPlugin.Extensions;
 using Resto.Front.Api.JoFotaraPlugin.Sql;
 
 namespace Resto.Front.Api.JoFotaraPlugin.PluginWindows;
@@ -87,10 +84,7 @@ public class QueueController : ObservableObject
             {
                 try
                 {
-                    ChequeTask chequeTask = element.Order.ChequeTask.FromJsonBinary<ChequeTask>();
-                    JoFotaraInvoice request = PluginHelpers.CreateXmlRequest(chequeTask, null);
-                    _properties.Uploader.DirectRequest<JoFotaraInvoice, JoFotaraResponse>(request).CheckAccepted();
-                    _properties.Context.UpdateRequest(chequeTask);
+                    PluginHelpers.SendStoredOrder(element.Order, _properties.Uploader, _properties.Context);
                     accepted++;
                 }
                 catch (Exception e)

@@ -426,13 +426,7 @@ namespace Resto.Front.Api.JoFotaraPlugin.Processor
                     {
                         try
                         {
-                            ChequeTask chequeTask = ordersSale.ChequeTask.FromJsonBinary<ChequeTask>();
-                            JoFotaraInvoice request = PluginHelpers.CreateXmlRequest(chequeTask, null);
-                            JoFotaraResponse response = _uploader.DirectRequest<JoFotaraInvoice, JoFotaraResponse>(request);
-
-                            response.CheckAccepted();
-
-                            jofotaraContext.UpdateRequest(chequeTask);
+                            PluginHelpers.SendStoredOrder(ordersSale, _uploader, jofotaraContext);
                         }
                         catch (Exception e)
                         {
